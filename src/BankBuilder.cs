@@ -97,10 +97,10 @@ namespace BankBuilder
 
         private int GetPackingType()
         {
-            // Expects InputDirectory to end with a backslash, so the last split element is empty
-            // and the two before it are the group and bank folders. For example,
-            // "X:\\A\\GROUP\\BANK\\" gives group "GROUP" and name "GROUP\\BANK".
-            var inputDirs = this.InputDirectory.ToUpper().Split('\\');
+            // Expects InputDirectory to end with a separator ('\\' or '/'), so the last split
+            // element is empty and the two before it are the group and bank folders. For example,
+            // "X:\\A\\GROUP\\BANK\\" or "/a/GROUP/BANK/" gives group "GROUP" and name "GROUP\\BANK".
+            var inputDirs = this.InputDirectory.ToUpper().Split('\\', '/');
             string bankGroup = inputDirs[inputDirs.Length - 3];
             string bankName = bankGroup + "\\" + inputDirs[inputDirs.Length - 2];
 
@@ -269,9 +269,12 @@ namespace BankBuilder
 
         private void AddChunksforObject(int identifier, string filePathNoExt, IChunkContainer chunkContainer)
         {
-            // Upper-cased because the chunk-type loop builds names from enum tags and AddChunk
-            // compares upper-case extensions.
-            filePathNoExt = filePathNoExt.ToUpper();
+            // The file name is upper-cased because the chunk-type loop builds names from enum tags
+            // and AddChunk compares upper-case extensions. The folder is kept as given, as the disk
+            // may be case-sensitive.
+            string fileName = Path.GetFileName(filePathNoExt);
+            string folder = filePathNoExt.Substring(0, filePathNoExt.Length - fileName.Length);
+            filePathNoExt = folder + fileName.ToUpper();
 
             //----------------------------------------------------------
             // Get the DATA chunk
@@ -307,7 +310,7 @@ namespace BankBuilder
 
             //----------------------------------------------------------
             // Get the EDL chunk
-            var edlFile = filePathNoExt.ToLower() + ".edl";
+            var edlFile = folder + fileName.ToLower() + ".edl";
             if (File.Exists(edlFile))
             {
                 waveMissFormatChunk = false;
@@ -415,6 +418,8 @@ namespace BankBuilder
 
             // strip off the bank extension and get the chunktype string
             string cType = Path.GetExtension(path).ToUpper().Remove(0, 1);
+            // The MIDI chunk's file ends in .mid, one letter short of its tag.
+            if (cType == "MID") cType = Chunks.TYPE.MIDI.ToString();
 
             int chunkIndex = 0;
             bool imported = false;
@@ -536,9 +541,9 @@ namespace BankBuilder
             // the plain container.
             m_bankProperties.AwcMd5 = Utility.FileMd5(m_containerPath);
 
-            // The properties file sits beside the input folder: "...\\BANK\\" becomes
-            // "...\\BANK.xml" after trimming.
-            var bankPropertiesPath = this.InputDirectory.Trim('\\') + ".xml";
+            // The properties file sits beside the input folder: "...\\BANK\\" or ".../BANK/"
+            // becomes "...\\BANK.xml" or ".../BANK.xml" once the trailing separator is trimmed.
+            var bankPropertiesPath = this.InputDirectory.TrimEnd('\\', '/') + ".xml";
             m_bankProperties.Save(bankPropertiesPath);
 
             if (m_loadType == LoadType.Bank && m_Encrypter.IsEncrypting)
