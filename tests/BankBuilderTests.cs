@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using rage;
+using rage.ToolLib;
 using rage.ToolLib.Encryption;
 using Xunit;
 
@@ -120,7 +120,7 @@ namespace BankBuilder.Tests
             Assert.Equal(container.ComputeContiguousObjectSize(hash), (uint)gunshot.Attribute("size"));
             Assert.Equal(container.GetHeaderSize(), (uint)bank.Attribute("headerSize"));
             Assert.Equal(awc.Length, (int)bank.Attribute("size"));
-            Assert.Equal(Convert.ToHexStringLower(MD5.HashData(awc)), (string)bank.Attribute("awcMd5"));
+            Assert.Equal(Utility.FileMd5(AwcPath), (string)bank.Attribute("awcMd5"));
         }
 
         [Fact]
@@ -136,7 +136,7 @@ namespace BankBuilder.Tests
             Assert.Equal(mContainer.OPTIMISED, BitConverter.ToInt32(plain, 4));
             Assert.Equal("GUNSHOT.data", ChunkText(plain, container, "GUNSHOT", "DATA"));
             Assert.Equal("12", (string)Asset(bank, "GUNSHOT").Attribute("size"));
-            Assert.Equal(Convert.ToHexStringLower(MD5.HashData(plain)), (string)bank.Attribute("awcMd5"));
+            Assert.Equal(Utility.FileMd5(AwcPath), (string)bank.Attribute("awcMd5"));
         }
 
         [Fact]
