@@ -145,6 +145,13 @@ namespace BankBuilder
                 throw new ApplicationException(string.Format("Streaming Bank: {0} is not associated with a streaming wave slot", bankName));
             }
 
+            // The stream branches of AddChunksforObject and WriteBankProperties expect the global
+            // object that only a streaming bank adds, so a Stream slot needs a streaming bank.
+            if (!m_isStreamingBank && (m_loadType == LoadType.Stream))
+            {
+                throw new ApplicationException(string.Format("Bank: {0} is associated with a streaming wave slot but does not stream", bankName));
+            }
+
             // Streaming takes priority; Bank slots get optimised packing and everything else gets
             // normal packing.
             if (m_isStreamingBank)
@@ -402,10 +409,11 @@ namespace BankBuilder
             BinaryReader br;
             byte[] buf;
 
-            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+            // Disposed when the method leaves, so the early return and a failed read do not keep
+            // the file open.
+            using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
             br = new BinaryReader(fs);
             long chunkLength = fs.Length;
-            // The stream is not closed on this early return.
             if(chunkLength == 0)
             {
                 Console.WriteLine(String.Format("Warning: File {0} with 0 length", path));

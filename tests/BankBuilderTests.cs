@@ -104,7 +104,10 @@ namespace BankBuilder.Tests
             Slot("Wave");
             Wave("GUNSHOT", ".data", ".FORMAT", ".PEAK");
             Wave("RELOAD", ".data", ".FORMAT");
+            Write("GUNSHOT.LOOP", "");
             XElement bank = Build();
+            // The empty chunk file is skipped and closed again: nothing else holds it open.
+            new FileStream(Bank + "GUNSHOT.LOOP", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             byte[] awc = File.ReadAllBytes(AwcPath);
             var container = new mContainer(AwcPath);
@@ -171,6 +174,7 @@ namespace BankBuilder.Tests
         [InlineData("<S loadType='Wave'><Loadable name='SFX'/></S><S loadType='Wave'><Loadable name='SFX\\WEAPONS'/></S>", null, null, null)]
         [InlineData("<S loadType='Wave'><Loadable name='SFX'/></S><S loadType='Bank'><Loadable name='SFX\\WEAPONS'/></S>", null, null, "More than one load type")]
         [InlineData("<S loadType='Bank'><Loadable name='SFX'/></S>", null, "2048", "is not associated with a streaming wave slot")]
+        [InlineData("<S loadType='Stream'><Loadable name='SFX'/></S>", null, null, "is associated with a streaming wave slot but does not stream")]
         public void SlotRules(string slots, string bankFolder, string streamingBlockBytes, string refusal)
         {
             Slots(slots);
