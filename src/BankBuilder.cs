@@ -310,8 +310,8 @@ namespace BankBuilder
                 waveMissFormatChunk = false;
                 if (m_loadType != LoadType.Stream)
                 {
-                    int midiIndex = AddChunk(midFile, identifier);
-                    if(midiIndex>0) chunkContainer.AddOrUpdateChunk(Chunks.TYPE.MIDI.ToString(), midiIndex);
+                    int chunkSize = AddChunk(midFile, identifier);
+                    if(chunkSize>0) chunkContainer.AddOrUpdateChunk(Chunks.TYPE.MIDI.ToString(), chunkSize);
                 }
             }
 
@@ -323,8 +323,8 @@ namespace BankBuilder
                 waveMissFormatChunk = false;
                 if (m_loadType != LoadType.Stream)
                 {
-                    int edlDataIndex = AddChunk(edlFile, identifier);
-                    if(edlDataIndex>0) chunkContainer.AddOrUpdateChunk(Chunks.TYPE.EDL.ToString(), edlDataIndex);
+                    int chunkSize = AddChunk(edlFile, identifier);
+                    if(chunkSize>0) chunkContainer.AddOrUpdateChunk(Chunks.TYPE.EDL.ToString(), chunkSize);
                 }
             }
 
