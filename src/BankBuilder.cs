@@ -299,7 +299,7 @@ namespace BankBuilder
 
             //----------------------------------------------------------
 
-            bool waveMissFormatChunk = File.Exists(filePathNoExt + ".wav");
+            bool waveNeedsFormatChunk = File.Exists(filePathNoExt + ".wav");
 
             //----------------------------------------------------------
             // Get the MIDI chunk
@@ -307,7 +307,7 @@ namespace BankBuilder
             // A MIDI or EDL file means a .wav does not need a FORMAT chunk.
             if (File.Exists(midFile))
             {
-                waveMissFormatChunk = false;
+                waveNeedsFormatChunk = false;
                 if (m_loadType != LoadType.Stream)
                 {
                     int chunkSize = AddChunk(midFile, identifier);
@@ -320,7 +320,7 @@ namespace BankBuilder
             var edlFile = folder + fileName.ToLower() + ".edl";
             if (File.Exists(edlFile))
             {
-                waveMissFormatChunk = false;
+                waveNeedsFormatChunk = false;
                 if (m_loadType != LoadType.Stream)
                 {
                     int chunkSize = AddChunk(edlFile, identifier);
@@ -369,7 +369,7 @@ namespace BankBuilder
             }
             // A .wav with no MIDI or EDL file must produce a non-empty FORMAT chunk unless the
             // bank streams.
-            if (!(m_loadType == LoadType.Stream) && waveMissFormatChunk && !foundFormatChunk)
+            if (!(m_loadType == LoadType.Stream) && waveNeedsFormatChunk && !foundFormatChunk)
             {
                 throw new System.Exception("Wave missing format chunk - " + filePathNoExt);
             }
